@@ -79,6 +79,7 @@ namespace GameHost
 
             GameWorld.EndFrame();
             Print("[host] scripts aborted");
+            Print(GameWorld.Status());
         }
 
         static void Print(string line)

@@ -1,0 +1,67 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Forms;
+using GTA;
+using OnlineWorkshops;
+
+namespace OnlineWorkshops.Tests
+{
+    // a script of the tests' own, loaded by the host beside the mod, that calls the mod's public methods on keys
+    public class WorkshopsCaller : Script
+    {
+        public WorkshopsCaller()
+        {
+            KeyDown += (sender, e) =>
+            {
+                switch (e.KeyCode)
+                {
+                    case Keys.F5: CarmodGarage.Restart(); break;
+                    case Keys.F6: CarmodGarage.StartTuning(CarmodGarage.VariationCarMeet); break;
+                    case Keys.F7: CarmodGarage.StopTuning(); break;
+                    case Keys.F8: CarmodGarage.ReportSpot(); break;
+                    case Keys.F9: GTA.UI.Notification.Show("files: " + CarmodGarage.WhereDidFilesGo()); break;
+                }
+            };
+        }
+    }
+
+    // one run of the stand-in game (a fresh process: the mod keeps its state in statics) with typed commands
+    public sealed class Run
+    {
+        public readonly string Output;
+        public readonly string Log;
+        public readonly string Dir;
+
+        public Run(string commands, bool enhanced = false, string dir = null)
+        {
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            string exe = Path.Combine(bin, enhanced ? "GTA5_Enhanced.exe" : "GTA5.exe");
+            if (!File.Exists(exe))
+                File.Copy(Path.Combine(bin, "GTA5.exe"), exe);
+
+            Dir = dir ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "workshops-" + Guid.NewGuid().ToString("N"))).FullName;
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\" OnlineWorkshops.dll OnlineWorkshops.Tests.dll")
+            {
+                WorkingDirectory = bin,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["WORKSHOPS_LOG_DIR"] = Dir;
+            using (Process p = Process.Start(start))
+            {
+                p.StandardInput.Write("waitfor Online Workshops ready\n" + commands + "\nquit\n");
+                p.StandardInput.Close();
+                Output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+            }
+
+            string log = Path.Combine(Dir, "workshops.log");
+            Log = File.Exists(log) ? File.ReadAllText(log) : "";
+        }
+
+        // the last status line the host printed
+        public string Status => Output.Substring(Output.LastIndexOf("status: ", StringComparison.Ordinal)).Split('\n')[0];
+    }
+}
