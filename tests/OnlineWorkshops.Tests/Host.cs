@@ -33,7 +33,7 @@ namespace OnlineWorkshops.Tests
         public readonly string Log;
         public readonly string Dir;
 
-        public Run(string commands, bool enhanced = false, string dir = null)
+        public Run(string commands, bool enhanced = false, string dir = null, bool waitReady = true)
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             string exe = Path.Combine(bin, enhanced ? "GTA5_Enhanced.exe" : "GTA5.exe");
@@ -51,7 +51,7 @@ namespace OnlineWorkshops.Tests
             start.EnvironmentVariables["WORKSHOPS_LOG_DIR"] = Dir;
             using (Process p = Process.Start(start))
             {
-                p.StandardInput.Write("waitfor Online Workshops ready\n" + commands + "\nquit\n");
+                p.StandardInput.Write((waitReady ? "waitfor Online Workshops ready\n" : "") + commands + "\nquit\n");
                 p.StandardInput.Close();
                 Output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
@@ -61,7 +61,10 @@ namespace OnlineWorkshops.Tests
             Log = File.Exists(log) ? File.ReadAllText(log) : "";
         }
 
-        // the last status line the host printed
-        public string Status => Output.Substring(Output.LastIndexOf("status: ", StringComparison.Ordinal)).Split('\n')[0];
+        // the last status line the host printed while the scripts ran, and the one after they were aborted
+        public string Status => LastStatus(Output.Substring(0, Output.IndexOf("[host] scripts aborted", StringComparison.Ordinal)));
+        public string Aborted => LastStatus(Output);
+
+        static string LastStatus(string text) => text.Substring(text.LastIndexOf("status: ", StringComparison.Ordinal)).Split('\n')[0];
     }
 }
