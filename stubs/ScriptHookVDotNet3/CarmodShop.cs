@@ -90,9 +90,6 @@ namespace GTA
         [DllImport("libc")]
         static extern int munmap(IntPtr addr, UIntPtr length);
 
-        [DllImport("libc")]
-        static extern int mprotect(IntPtr addr, UIntPtr length, int prot);
-
         const int PROT_READ = 1, PROT_WRITE = 2, MAP_PRIVATE = 2, MAP_ANONYMOUS = 0x20;
 
         static List<Site> ReadSites()
@@ -127,7 +124,7 @@ namespace GTA
             return mmap(at, (UIntPtr)(ulong)size, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS, -1, IntPtr.Zero);
         }
 
-        // a fresh copy of the program: filler bytecode with every site at its place, then read-only as the game keeps it
+        // a fresh copy of the program: filler bytecode with every site at its place
         static void Load()
         {
             _program = Map(ProgramAt, ProgramSize);
@@ -144,8 +141,6 @@ namespace GTA
                     Marshal.WriteByte(_program, s.Start + i, Convert.ToByte(s.Hex.Substring(i * 2, 2), 16));
                 }
             }
-
-            mprotect(_program, (UIntPtr)(ulong)ProgramSize, PROT_READ);
         }
 
         static void Unload()

@@ -56,11 +56,12 @@ namespace OnlineWorkshops.Tests
         }
 
         [Fact]
-        public void HaoIsPutBackAtHisAnchorAfterFallingThroughTheFloor()
+        public void HaoIsPutBackAtHisAnchorAfterFallingThroughTheFloorAndFrozenWhileThePlayerIsAway()
         {
-            var run = new Run(AtCarMeet + "key F6\nwaitfor browse=2\ndrop-keeper\nwait 1200\nstatus");
+            var run = new Run(AtCarMeet + "key F6\nwaitfor browse=2\ndrop-keeper\nwait 1200\nstatus\nexit\ngoto 0 0 70\nwaitfor (frozen)");
             Assert.Contains("Hao fell through the floor, restored", run.Log);
-            Assert.Contains("keeper=X:-2165.8 Y:1157.8 Z:-25 ", run.Status);
+            Assert.Contains("keeper=X:-2165.8 Y:1157.8 Z:-25 pinned", run.Output);
+            Assert.Contains("keeper=X:-2165.8 Y:1157.8 Z:-25 (frozen)", run.Aborted);
         }
 
         [Fact]

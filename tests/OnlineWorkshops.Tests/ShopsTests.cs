@@ -17,11 +17,11 @@ namespace OnlineWorkshops.Tests
         }
 
         [Theory]
-        [InlineData("-1266 -3044 13.9", "luxor", "shop=45 var=12 ", "sm_smugdlc_int_01", "tuning started, shop 45 variation 12")]
+        [InlineData("-1266 -3044 13.9", "luxor", "shop=45 var=12 ", "sm_smugdlc_int_01(9 sets)", "tuning started, shop 45 variation 12")]
         [InlineData("337 -982 29.3", "adder", "shop=45 var=16 ", "ba_dlc_int_03_ba", "tuning started, shop 45 variation 16")]
         [InlineData("-1033 -428 38.6", "adder", "shop=45 var=20 ", "sf_dlc_garage_sec", "tuning started, shop 45 variation 20")]
         [InlineData("-205.6 -1312.8 30.9", "sultan", "shop=44 var=18 ", "lr_supermod_int", "Benny intro finished by hand (latch)")]
-        [InlineData("834.9 -1071.1 28.2", "adder", "shop=45 var=19 ", "tr_tuner_mod_garage", "tuning started, shop 45 variation 19")]
+        [InlineData("834.9 -1071.1 28.2", "adder", "shop=45 var=19 ", "tr_tuner_mod_garage(4 sets)", "tuning started, shop 45 variation 19")]
         public void EachWorkshopOpensItsSessionAndLetsTheVehicleOutAtTheEntrance(string entrance, string model, string shop, string interior, string logged)
         {
             var run = new Run("goto " + entrance + "\nvehicle " + model + "\npress E\nwaitfor browse=2\nstatus\nback\nwaitfor threads=0 pinned=none\nwait 100\nstatus");
@@ -45,13 +45,21 @@ namespace OnlineWorkshops.Tests
         }
 
         [Fact]
-        public void TheAirportClearsTheWantedLevelAndLeavingRestoresItsMaximum()
+        public void TheAirportClearsTheWantedLevelBelow120MetresAndLeavingRestoresItsMaximum()
         {
-            var run = new Run("wanted 3\ngoto -1500 -2900 14\nwait 100\nwanted 2\nstatus\ngoto -1500 -2900 200\nwait 100\nwanted 2\nstatus\ngoto 195 -933 30\nwait 100\nstatus");
+            var run = new Run("wanted 3\ngoto -1500 -2900 200\nwait 100\nstatus\ngoto -1500 -2900 14\nwait 100\nwanted 2\nstatus\ngoto 195 -933 30\nwait 100\nwanted 2\nstatus");
             var lines = Regex.Matches(run.Output, "status: .*");
-            Assert.Contains("wanted=0/0 police-ignore=yes", lines[lines.Count - 4].Value);
-            Assert.Contains("wanted=2/5 police-ignore=no", lines[lines.Count - 3].Value);
-            Assert.Contains("wanted=2/5 police-ignore=no", lines[lines.Count - 2].Value);
+            Assert.Contains("wanted=3/5 police-ignore=no", lines[0].Value);
+            Assert.Contains("wanted=0/0 police-ignore=yes", lines[1].Value);
+            Assert.Contains("wanted=2/5 police-ignore=no", lines[2].Value);
+        }
+
+        [Fact]
+        public void LeavingTheVehicleInsideAWorkshopEndsTheSession()
+        {
+            var run = new Run("goto -1033 -428 38.6\nvehicle adder\npress E\nwaitfor browse=2\nexit\nwaitfor threads=0 pinned=none\nwait 100\nstatus");
+            Assert.Contains("shop exit complete", run.Log);
+            Assert.Contains("vehicle=none wanted=0/5 police-ignore=no blips=5 script=loaded threads=0 pinned=none", run.Status);
         }
 
         [Fact]
