@@ -168,7 +168,7 @@ namespace GTA
         public int Handle { get; }
         public Model Model { get; }
         public float Heading { get; set; }
-        public bool IsDead { get; internal set; }
+        public bool IsDead { get; }
 
         public virtual Vector3 Position
         {
@@ -230,8 +230,8 @@ namespace GTA
             {
                 switch (DisplayName)
                 {
-                    case "LUXOR": case "VELUM": return VehicleClass.Planes;
-                    case "BUZZARD": case "FROGGER": return VehicleClass.Helicopters;
+                    case "LUXOR": return VehicleClass.Planes;
+                    case "BUZZARD": return VehicleClass.Helicopters;
                     case "TERBYTE": return VehicleClass.Commercial;
                     default: return VehicleClass.Sports;
                 }
