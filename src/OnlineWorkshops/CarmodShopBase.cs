@@ -21,14 +21,14 @@ namespace OnlineWorkshops
         private Blip _blip;
         private Vehicle _vehicle;
 
-        protected readonly Vector3 Entrance;
+        private readonly Vector3 _entrance;
 
         protected CarmodShopBase(string name, int sprite, int variation, Vector3 entrance, float exitHeading)
         {
             _name = name;
             _sprite = sprite;
             _variation = variation;
-            Entrance = entrance;
+            _entrance = entrance;
             _exitHeading = exitHeading;
         }
 
@@ -41,7 +41,7 @@ namespace OnlineWorkshops
         {
             if (_blip != null && _blip.Exists()) return;
 
-            _blip = World.CreateBlip(Entrance);
+            _blip = World.CreateBlip(_entrance);
             _blip.Sprite = (BlipSprite)_sprite;
             _blip.Name = _name;
         }
@@ -66,7 +66,7 @@ namespace OnlineWorkshops
 
             Vehicle veh = player.CurrentVehicle;
             if (veh == null || !veh.Exists() || player.IsDead) return;
-            if (player.Position.DistanceTo(Entrance) > EntryRadius) return;
+            if (player.Position.DistanceTo(_entrance) > EntryRadius) return;
 
             GTA.UI.Screen.ShowHelpTextThisFrame("Press ~INPUT_CONTEXT~ to enter the " + _name);
             if (!Game.IsControlJustPressed(Control.Context)) return;
@@ -120,7 +120,7 @@ namespace OnlineWorkshops
         {
             if (veh == null || !veh.Exists()) return;
 
-            veh.Position = Entrance;
+            veh.Position = _entrance;
             veh.Heading = _exitHeading;
         }
     }

@@ -155,7 +155,7 @@ namespace GameHost
                     player.Position = new Vector3(p.X + 2f, p.Y, p.Z);
                     break;
                 case "press":
-                    GameWorld.PressContext();
+                    GameWorld.ContextPressed = true;
                     break;
                 case "back":
                     CarmodShop.BackOut();

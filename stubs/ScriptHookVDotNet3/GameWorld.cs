@@ -131,11 +131,6 @@ namespace GTA
             _vehiclesShown = vehicles;
         }
 
-        internal static void PressContext()
-        {
-            ContextPressed = true;
-        }
-
         internal static string Status()
         {
             Ped player = ThePlayer.Character;
