@@ -37,8 +37,8 @@ namespace OnlineWorkshops.Tests
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             string exe = Path.Combine(bin, enhanced ? "GTA5_Enhanced.exe" : "GTA5.exe");
-            if (!File.Exists(exe))
-                File.Copy(Path.Combine(bin, "GTA5.exe"), exe);
+            if (enhanced)
+                File.Copy(Path.Combine(bin, "GTA5.exe"), exe, true);
 
             Dir = dir ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "workshops-" + Guid.NewGuid().ToString("N"))).FullName;
             var start = new ProcessStartInfo("mono", "\"" + exe + "\" OnlineWorkshops.dll OnlineWorkshops.Tests.dll")
