@@ -96,16 +96,19 @@ namespace OnlineWorkshops
 
         private void UpdateInside(Ped player)
         {
+            Vehicle current = player.CurrentVehicle;
+
             // the session is over once the garage has released its interior
             if (CarmodGarage.PinnedInterior == 0 && !CarmodGarage.IsTuningActive)
             {
                 PutOutside(_vehicle);
+                if (current == null || _vehicle == null || current.Handle != _vehicle.Handle)
+                    player.Position = _entrance;
                 _vehicle = null;
                 IsInside = false;
                 return;
             }
 
-            Vehicle current = player.CurrentVehicle;
             if (player.IsDead || _vehicle == null || !_vehicle.Exists() || current == null || current.Handle != _vehicle.Handle)
             {
                 CarmodGarage.StopTuning();

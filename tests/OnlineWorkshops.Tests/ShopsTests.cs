@@ -59,13 +59,13 @@ namespace OnlineWorkshops.Tests
         {
             var run = new Run("goto -1033 -428 38.6\nvehicle adder\npress E\nwaitfor browse=2\nexit\nwaitfor threads=0 pinned=none\nwait 100\nstatus");
             Assert.Contains("shop exit complete", run.Log);
-            Assert.Contains("vehicle=none wanted=0/5 police-ignore=no blips=5 script=loaded threads=0 pinned=none", run.Status);
+            Assert.Contains("pos=X:-1033 Y:-428 Z:38.6 vehicle=none wanted=0/5 police-ignore=no blips=5 script=loaded threads=0 pinned=none", run.Status);
         }
 
         [Fact]
         public void TheWatchdogParksAShopLeftWaitingWhileTheGarageIsNotTicking()
         {
-            var run = new Run("goto -2169.8 1155.8 -25\nvehicle adder\nkey F6\nwaitfor browse=2\npause CarmodGarage\nback\nexit\nwaitfor stage=6\nstatus");
+            var run = new Run("goto -2169.8 1155.8 -25\nvehicle adder\nconsole CarmodGarage.StartTuning(CarmodGarage.VariationCarMeet)\nwaitfor browse=2\npause CarmodGarage\nback\nexit\nwaitfor stage=6\nstatus");
             Assert.Contains("shop parked in IDLE by the fallback watchdog", run.Log);
             Assert.Contains("stage=6", run.Status);
         }
