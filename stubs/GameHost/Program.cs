@@ -7,8 +7,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
-using System.Windows.Forms;
 using GTA;
 using GTA.Math;
 
@@ -20,6 +20,7 @@ namespace GameHost
         const int WaitForTimeoutMs = 60000;
 
         static readonly List<Script> Scripts = new List<Script>();
+        static readonly List<Type> Types = new List<Type>();
         static readonly Stopwatch Clock = Stopwatch.StartNew();
         static int _waitUntil;
         static string _waitFor;
@@ -31,7 +32,9 @@ namespace GameHost
             Print("GTA V stand-in, " + (GameWorld.Enhanced ? "Enhanced" : "Legacy") + " edition");
             foreach (string path in args)
             {
-                foreach (Type type in Assembly.LoadFrom(path).GetTypes().Where(t => t.IsSubclassOf(typeof(Script)) && !t.IsAbstract))
+                Type[] types = Assembly.LoadFrom(path).GetTypes();
+                Types.AddRange(types);
+                foreach (Type type in types.Where(t => t.IsSubclassOf(typeof(Script)) && !t.IsAbstract))
                 {
                     Scripts.Add((Script)Activator.CreateInstance(type));
                     Print("[host] loaded " + type.Name);
@@ -163,8 +166,8 @@ namespace GameHost
                 case "wanted":
                     GameWorld.ThePlayer.WantedLevel = int.Parse(a[0]);
                     break;
-                case "key":
-                    Scripts.ForEach(s => s.PressKey((Keys)Enum.Parse(typeof(Keys), a[0])));
+                case "console":
+                    RunConsole(rest);
                     break;
                 case "pause":
                 case "resume":
@@ -207,6 +210,65 @@ namespace GameHost
             }
 
             return true;
+        }
+
+        // the stand-in for ScriptHookVDotNet's console: runs Class.Method(args), the args int literals or Class.CONSTANT
+        static void RunConsole(string call)
+        {
+            try
+            {
+                Match m = Regex.Match(call, @"^(\w+)\.(\w+)\((.*)\)$");
+                if (!m.Success)
+                {
+                    throw new ArgumentException("expected Class.Method(args)");
+                }
+
+                object[] args = m.Groups[3].Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(Argument).ToArray();
+                MethodInfo method = FindClass(m.Groups[1].Value).GetMethod(m.Groups[2].Value, BindingFlags.Public | BindingFlags.Static, null, args.Select(x => x.GetType()).ToArray(), null);
+                if (method == null)
+                {
+                    throw new MissingMethodException("no public static " + m.Groups[1].Value + "." + m.Groups[2].Value + " takes (" + string.Join(", ", args.Select(x => x.GetType().Name)) + ")");
+                }
+
+                object result = method.Invoke(null, args);
+                if (method.ReturnType != typeof(void))
+                {
+                    Print("[console] " + result);
+                }
+            }
+            catch (Exception e)
+            {
+                Print("[console] error: " + (e.InnerException ?? e).Message);
+            }
+        }
+
+        static object Argument(string text)
+        {
+            int value;
+            if (int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
+            {
+                return value;
+            }
+
+            Match m = Regex.Match(text.Trim(), @"^(\w+)\.(\w+)$");
+            FieldInfo field = m.Success ? FindClass(m.Groups[1].Value).GetField(m.Groups[2].Value, BindingFlags.Public | BindingFlags.Static) : null;
+            if (field == null || !field.IsLiteral)
+            {
+                throw new ArgumentException("not an int or a public constant: " + text.Trim());
+            }
+
+            return field.GetValue(null);
+        }
+
+        static Type FindClass(string name)
+        {
+            Type type = Types.FirstOrDefault(t => t.Name == name && t.IsPublic);
+            if (type == null)
+            {
+                throw new TypeLoadException("no public class " + name);
+            }
+
+            return type;
         }
     }
 }

@@ -2,7 +2,6 @@
 // so Script.Wait lets the game and the other scripts go on, as in the game.
 using System;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace GTA
 {
@@ -10,7 +9,6 @@ namespace GTA
     {
         public event EventHandler Tick;
         public event EventHandler Aborted;
-        public event KeyEventHandler KeyDown;
 
         public int Interval { get; set; }
         public bool IsPaused { get; private set; }
@@ -18,7 +16,6 @@ namespace GTA
         [ThreadStatic] static Script _current;
         readonly SemaphoreSlim _resume = new SemaphoreSlim(0);
         readonly SemaphoreSlim _yield = new SemaphoreSlim(0);
-        readonly System.Collections.Concurrent.ConcurrentQueue<Keys> _keys = new System.Collections.Concurrent.ConcurrentQueue<Keys>();
         Thread _fiber;
         bool _aborting;
         bool _done;
@@ -49,11 +46,6 @@ namespace GTA
                 s.Yield();
             }
             while (Game.GameTime < until && !s._aborting);
-        }
-
-        internal void PressKey(Keys key)
-        {
-            _keys.Enqueue(key);
         }
 
         // one frame of this script: runs its fiber until it waits or its tick ends
@@ -94,12 +86,6 @@ namespace GTA
             {
                 if (!IsPaused)
                 {
-                    Keys key;
-                    while (_keys.TryDequeue(out key))
-                    {
-                        Raise(() => KeyDown?.Invoke(this, new KeyEventArgs(key)));
-                    }
-
                     if (Game.GameTime >= _nextTickAt)
                     {
                         _nextTickAt = Game.GameTime + Interval;

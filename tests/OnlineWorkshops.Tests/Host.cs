@@ -1,31 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Windows.Forms;
-using GTA;
-using OnlineWorkshops;
 
 namespace OnlineWorkshops.Tests
 {
-    // a script of the tests' own, loaded by the host beside the mod, that calls the mod's public methods on keys
-    public class WorkshopsCaller : Script
-    {
-        public WorkshopsCaller()
-        {
-            KeyDown += (sender, e) =>
-            {
-                switch (e.KeyCode)
-                {
-                    case Keys.F5: CarmodGarage.Restart(); break;
-                    case Keys.F6: CarmodGarage.StartTuning(CarmodGarage.VariationCarMeet); break;
-                    case Keys.F7: CarmodGarage.StopTuning(); break;
-                    case Keys.F8: CarmodGarage.ReportSpot(); break;
-                    case Keys.F9: GTA.UI.Notification.Show("files: " + CarmodGarage.WhereDidFilesGo()); break;
-                }
-            };
-        }
-    }
-
     // one run of the stand-in game (a fresh process: the mod keeps its state in statics) with typed commands
     public sealed class Run
     {
@@ -41,7 +19,7 @@ namespace OnlineWorkshops.Tests
                 File.Copy(Path.Combine(bin, "GTA5.exe"), exe, true);
 
             Dir = dir ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "workshops-" + Guid.NewGuid().ToString("N"))).FullName;
-            var start = new ProcessStartInfo("mono", "\"" + exe + "\" OnlineWorkshops.dll OnlineWorkshops.Tests.dll")
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\" OnlineWorkshops.dll")
             {
                 WorkingDirectory = bin,
                 UseShellExecute = false,
