@@ -244,17 +244,18 @@ namespace GameHost
 
         static object Argument(string text)
         {
+            text = text.Trim();
             int value;
-            if (int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
+            if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
             {
                 return value;
             }
 
-            Match m = Regex.Match(text.Trim(), @"^(\w+)\.(\w+)$");
+            Match m = Regex.Match(text, @"^(\w+)\.(\w+)$");
             FieldInfo field = m.Success ? FindClass(m.Groups[1].Value).GetField(m.Groups[2].Value, BindingFlags.Public | BindingFlags.Static) : null;
             if (field == null || !field.IsLiteral)
             {
-                throw new ArgumentException("not an int or a public constant: " + text.Trim());
+                throw new ArgumentException("not an int or a public constant: " + text);
             }
 
             return field.GetValue(null);
