@@ -97,19 +97,20 @@ namespace OnlineWorkshops
         private void UpdateInside(Ped player)
         {
             Vehicle current = player.CurrentVehicle;
+            bool inShopVehicle = _vehicle != null && current != null && current.Handle == _vehicle.Handle;
 
             // the session is over once the garage has released its interior
             if (CarmodGarage.PinnedInterior == 0 && !CarmodGarage.IsTuningActive)
             {
                 PutOutside(_vehicle);
-                if (current == null || _vehicle == null || current.Handle != _vehicle.Handle)
+                if (!inShopVehicle)
                     player.Position = _entrance;
                 _vehicle = null;
                 IsInside = false;
                 return;
             }
 
-            if (player.IsDead || _vehicle == null || !_vehicle.Exists() || current == null || current.Handle != _vehicle.Handle)
+            if (player.IsDead || !inShopVehicle || !_vehicle.Exists())
             {
                 CarmodGarage.StopTuning();
                 return;
