@@ -1714,7 +1714,7 @@ namespace OnlineWorkshops
 
                 MaintainSticky();
 
-                if (_restartRequested)
+                if (_restartRequested && !_f23Busy)
                 {
                     _restartRequested = false;
                     RestartChain();
@@ -1734,7 +1734,10 @@ namespace OnlineWorkshops
                 ProbeInterior();
                 UnblockDraw();
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                LogStall("tick failed: " + ex.GetType().Name + " " + ex.Message);
+            }
         }
 
         void MaintainBoot()
@@ -2101,6 +2104,10 @@ namespace OnlineWorkshops
                             _staticsRetries++;
                             _staticsCursor = null;
                             _boot = Boot.Statics;
+                        }
+                        else if (_statics == IntPtr.Zero && _activateRequested)
+                        {
+                            _boot = Boot.Start;
                         }
 
                         return;
