@@ -322,10 +322,10 @@ namespace OnlineWorkshops
         const long RegionCap = 1024L * 1024 * 1024;
         const long UserSpaceMax = (long)0x7FFFFFFF0000;
 
-        static Thread _f23Worker;
-        static volatile bool _f23Busy;
-        static volatile string _f23Notify;
-        static volatile string _f23Alert;
+        static Thread _worker;
+        static volatile bool _workerBusy;
+        static volatile string _workerNotify;
+        static volatile string _workerAlert;
         static long _scanBytes;
         static int _scanRegions;
 
@@ -1681,17 +1681,17 @@ namespace OnlineWorkshops
             _lastTick = Game.GameTime;
             try
             {
-                string n = _f23Notify;
+                string n = _workerNotify;
                 if (n != null)
                 {
-                    _f23Notify = null;
+                    _workerNotify = null;
                     Log(n);
                 }
 
-                string a = _f23Alert;
+                string a = _workerAlert;
                 if (a != null)
                 {
-                    _f23Alert = null;
+                    _workerAlert = null;
                     Notify(a);
                 }
 
@@ -1714,7 +1714,7 @@ namespace OnlineWorkshops
 
                 MaintainSticky();
 
-                if (_restartRequested && !_f23Busy)
+                if (_restartRequested && !_workerBusy)
                 {
                     _restartRequested = false;
                     RestartChain();
@@ -1801,18 +1801,18 @@ namespace OnlineWorkshops
                             return;
                         }
 
-                        if (_f23Busy)
+                        if (_workerBusy)
                         {
                             return;
                         }
 
-                        StartF23Job("auto-patching bytecode (" + PatchNames() + ")", MemPatchFunc23Job);
+                        StartWorkerJob("auto-patching bytecode (" + PatchNames() + ")", PatchBytecodeJob);
                         _boot = Boot.PatchWait;
                         return;
                     }
                 case Boot.PatchWait:
                     {
-                        if (_f23Busy)
+                        if (_workerBusy)
                         {
                             return;
                         }
@@ -2002,18 +2002,18 @@ namespace OnlineWorkshops
                             return;
                         }
 
-                        if (_f23Busy)
+                        if (_workerBusy)
                         {
                             return;
                         }
 
-                        StartF23Job("searching for script statics", LocateStaticsJob);
+                        StartWorkerJob("searching for script statics", LocateStaticsJob);
                         _boot = Boot.StaticsWait;
                         return;
                     }
                 case Boot.StaticsWait:
                     {
-                        if (_f23Busy)
+                        if (_workerBusy)
                         {
                             return;
                         }
@@ -3315,17 +3315,17 @@ namespace OnlineWorkshops
             return '?';
         }
 
-        static void StartF23Job(string title, Action job)
+        static void StartWorkerJob(string title, Action job)
         {
-            if (_f23Busy)
+            if (_workerBusy)
             {
                 return;
             }
 
-            _f23Busy = true;
+            _workerBusy = true;
 
             Log("~y~" + title + " (in background, game will not freeze) ...");
-            _f23Worker = new Thread(() =>
+            _worker = new Thread(() =>
             {
                 try
                 {
@@ -3333,18 +3333,18 @@ namespace OnlineWorkshops
                 }
                 catch (Exception e)
                 {
-                    _f23Alert = "~r~scan failed: " + e.GetType().Name + " " + e.Message;
+                    _workerAlert = "~r~scan failed: " + e.GetType().Name + " " + e.Message;
                 }
                 finally
                 {
-                    _f23Busy = false;
+                    _workerBusy = false;
                 }
             });
-            _f23Worker.IsBackground = true;
-            _f23Worker.Start();
+            _worker.IsBackground = true;
+            _worker.Start();
         }
 
-        static void MemPatchFunc23Job()
+        static void PatchBytecodeJob()
         {
             bool complete = ScanSigsPass(AllDefs, ref _patchCursor, ScanBudgetMs);
             if (_patchCursor != null && _patchCursor.Done)
@@ -3380,15 +3380,15 @@ namespace OnlineWorkshops
 
             if (okCount == AllDefs.Length)
             {
-                _f23Notify = "~g~" + lines + tail;
+                _workerNotify = "~g~" + lines + tail;
                 return;
             }
 
-            _f23Notify = "~o~" + lines + tail + (complete ? "" : "\nbudget spent, continuing on the next pass");
+            _workerNotify = "~o~" + lines + tail + (complete ? "" : "\nbudget spent, continuing on the next pass");
 
             if (missing == AllDefs.Length && _patchCursor != null && _patchCursor.Done)
             {
-                _f23Alert = "~r~patch sites not found in memory";
+                _workerAlert = "~r~patch sites not found in memory";
             }
         }
 
@@ -3551,11 +3551,11 @@ namespace OnlineWorkshops
 
                 if (!complete)
                 {
-                    _f23Notify = "~y~statics: budget spent, continuing" + tail;
+                    _workerNotify = "~y~statics: budget spent, continuing" + tail;
                     return;
                 }
 
-                _f23Notify = ctxSeen == 0
+                _workerNotify = ctxSeen == 0
                     ? "~r~statics not found: scrThreadContext itself not found either (is thread " + _handle + " alive?)" + tail
                     : "~r~statics not found, but the thread context exists - widen the probe window" + tail;
                 return;
@@ -3570,7 +3570,7 @@ namespace OnlineWorkshops
             _staticsCached = statics;
             int br;
             ReadStatic(statics, StBrowseStage, out br);
-            _f23Notify = "~g~statics @0x" + ((long)statics).ToString("X") + " (" + how + ")\nbrowse stage = " + br + " " + StageName(br);
+            _workerNotify = "~g~statics @0x" + ((long)statics).ToString("X") + " (" + how + ")\nbrowse stage = " + br + " " + StageName(br);
         }
 
         static string StageName(int s)
