@@ -69,9 +69,9 @@ namespace OnlineWorkshops
             // leave it alone while the player is inside a showroom
             if (IsInsideAnyShop) return;
 
-            long now = Game.GameTime; // ms
+            int now = Game.GameTime; // ms
             if (now - _lastWatchdog < WatchdogPeriodMs) return;
-            _lastWatchdog = (int)now;
+            _lastWatchdog = now;
 
             CarmodGarage.ParkShopIfWaiting();
         }

@@ -320,7 +320,7 @@ namespace OnlineWorkshops
         const uint PAGE_GUARD = 0x100;
         const uint PAGE_READWRITE = 0x04;
         const long RegionCap = 1024L * 1024 * 1024;
-        const long UserSpaceMax = (long)0x7FFFFFFF0000;
+        const long UserSpaceMax = 0x7FFFFFFF0000;
 
         static Thread _worker;
         static volatile bool _workerBusy;
@@ -1763,8 +1763,7 @@ namespace OnlineWorkshops
                     }
                 case Boot.LoadYsc:
                     {
-                        long h = unchecked((long)N_DOES_SCRIPT_EXIST);
-                        if (!Function.Call<bool>((Hash)h, ScriptName))
+                        if (!Function.Call<bool>((Hash)N_DOES_SCRIPT_EXIST, ScriptName))
                         {
                             Fail(ScriptName + ".ysc not found");
                             return;
@@ -2275,8 +2274,7 @@ namespace OnlineWorkshops
                 return false;
             }
 
-            long h = unchecked((long)N_GET_NAME_OF_THREAD);
-            string name = Function.Call<string>((Hash)h, _handle);
+            string name = Function.Call<string>((Hash)N_GET_NAME_OF_THREAD, _handle);
             return name == ScriptName;
         }
 
@@ -3108,7 +3106,7 @@ namespace OnlineWorkshops
                     }
 
                     long chunkBase = cursor.Next;
-                    int read = (int)Math.Min((long)ChunkSize, end - chunkBase);
+                    int read = (int)Math.Min(ChunkSize, end - chunkBase);
                     if (read <= overlap)
                     {
                         break;
@@ -3643,8 +3641,7 @@ namespace OnlineWorkshops
         {
             KillStale();
 
-            long h = unchecked((long)N_DOES_SCRIPT_EXIST);
-            if (!Function.Call<bool>((Hash)h, ScriptName))
+            if (!Function.Call<bool>((Hash)N_DOES_SCRIPT_EXIST, ScriptName))
             {
                 Log("~r~" + ScriptName + ".ysc not found");
                 return;
@@ -3735,7 +3732,7 @@ namespace OnlineWorkshops
                     break;
                 }
 
-                if (Function.Call<string>((Hash)(N_GET_NAME_OF_THREAD), id) == ScriptName)
+                if (Function.Call<string>((Hash)N_GET_NAME_OF_THREAD, id) == ScriptName)
                 {
                     found.Add(id);
                 }
@@ -3763,13 +3760,13 @@ namespace OnlineWorkshops
             Function.Call((Hash)N_BEGIN_ENUMERATING_THREADS);
             for (int guard = 0; guard < 512; guard++)
             {
-                int id = Function.Call<int>((Hash)(N_GET_ID_OF_NEXT_THREAD_IN_ENUMERATION));
+                int id = Function.Call<int>((Hash)N_GET_ID_OF_NEXT_THREAD_IN_ENUMERATION);
                 if (id == 0)
                 {
                     break;
                 }
 
-                if (Function.Call<string>((Hash)(N_GET_NAME_OF_THREAD), id) == ScriptName)
+                if (Function.Call<string>((Hash)N_GET_NAME_OF_THREAD, id) == ScriptName)
                 {
                     found.Add(id);
                 }
@@ -3821,13 +3818,11 @@ namespace OnlineWorkshops
 
         bool LoadScript()
         {
-            long h = unchecked((long)N_REQUEST_SCRIPT);
-            Function.Call((Hash)h, ScriptName);
+            Function.Call((Hash)N_REQUEST_SCRIPT, ScriptName);
 
-            long h2 = unchecked((long)N_HAS_SCRIPT_LOADED);
             for (int i = 0; i < 600; i++)
             {
-                if (Function.Call<bool>((Hash)h2, ScriptName))
+                if (Function.Call<bool>((Hash)N_HAS_SCRIPT_LOADED, ScriptName))
                 {
                     return true;
                 }
@@ -3852,7 +3847,7 @@ namespace OnlineWorkshops
                 Marshal.WriteInt64(buf, 3 * 8, 0);
 
                 ulong addr = (ulong)buf.ToInt64();
-                return Function.Call<int>((Hash)(N_START_NEW_SCRIPT_WITH_ARGS), ScriptName, addr, ParamCount, stack);
+                return Function.Call<int>((Hash)N_START_NEW_SCRIPT_WITH_ARGS, ScriptName, addr, ParamCount, stack);
             }
             finally
             {
@@ -3864,7 +3859,7 @@ namespace OnlineWorkshops
         {
             foreach (int candidate in StackCandidates)
             {
-                if (Function.Call<int>((Hash)(N_GET_FREE_STACKS_OF_THIS_SIZE), candidate) > 0)
+                if (Function.Call<int>((Hash)N_GET_FREE_STACKS_OF_THIS_SIZE, candidate) > 0)
                 {
                     return candidate;
                 }
