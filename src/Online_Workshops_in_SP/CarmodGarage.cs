@@ -133,7 +133,7 @@ namespace OnlineWorkshops
         static readonly int ShopReadyA = ShopCtrlBase + 16;
         static readonly int ShopReadyB = ShopCtrlBase + 17;
         static readonly int FlagsArray = ShopCtrlBase + 1442;
-        static readonly int FlagsSlot = FlagsArray + 1 + 45;
+        static readonly int FlagsSlot = FlagsArray + 1 + ShopId;
         static readonly int FlagsSlotSuperMod = FlagsArray + 1 + ShopIdSuperMod;
         static readonly int[] ShopCleanupBits = { 1, 10, 11, 12, 13, 19, 22, 25 };
         static readonly int SubIdGlobal = IsLegacy ? 104674 : 104699;
@@ -716,7 +716,7 @@ namespace OnlineWorkshops
         static byte[] AircraftFlagSig(byte flagLocal, byte modelLocal)
         {
             return new byte[] {
-                0x71, 0x39, flagLocal, 0x2C, 0x01, 0x04, 0x95, 0x00, 0x00, 0x00, 0x00, 0x2A, 0x56, VariationAutoShop, 0x00,
+                0x71, 0x39, flagLocal, 0x2C, 0x01, 0x04, 0x95, 0x00, 0x00, 0x00, 0x00, 0x2A, 0x56, 0x13, 0x00,
                 0x38, modelLocal, 0x2C, 0x05, 0x02, 0x5A, 0x2A, 0x06, 0x56, 0x07, 0x00, 0x38, modelLocal, 0x2C,
                 0x05, 0x04, 0x39, 0x20, 0x1F, 0x56, 0x03, 0x00, 0x72, 0x39, flagLocal
             };
@@ -725,7 +725,7 @@ namespace OnlineWorkshops
         static byte[] LegacyAircraftFlagSig(byte flagLocal, byte modelLocal)
         {
             return new byte[] {
-                0x71, 0x39, flagLocal, 0x2C, 0x01, 0x02, 0x69, 0x00, 0x00, 0x00, 0x00, 0x2A, 0x56, VariationAutoShop, 0x00,
+                0x71, 0x39, flagLocal, 0x2C, 0x01, 0x02, 0x69, 0x00, 0x00, 0x00, 0x00, 0x2A, 0x56, 0x13, 0x00,
                 0x38, modelLocal, 0x2C, 0x05, 0x01, 0x8A, 0x2A, 0x06, 0x56, 0x07, 0x00, 0x38, modelLocal, 0x2C,
                 0x05, 0x00, 0x91, 0x20, 0x1F, 0x56, 0x03, 0x00, 0x72, 0x39, flagLocal
             };
@@ -921,7 +921,7 @@ namespace OnlineWorkshops
 
             int sec = permil < 20 || elapsed <= 0
                 ? EtaFallbackSec
-                : (int)((elapsed * (long)(EtaRefreshMs - permil) / permil + 999) / 1000);
+                : (int)((elapsed * (long)(1000 - permil) / permil + 999) / 1000);
 
             if (sec < 1)
             {
@@ -1816,16 +1816,16 @@ namespace OnlineWorkshops
                             return;
                         }
 
-                        int l = 0;
+                        int left = 0;
                         foreach (SigDef d in AllDefs)
                         {
                             if (!AllPatched(d))
                             {
-                                l++;
+                                left++;
                             }
                         }
 
-                        if (l > 0)
+                        if (left > 0)
                         {
                             if (++_patchTries >= MaxPatchTries)
                             {
@@ -1846,7 +1846,7 @@ namespace OnlineWorkshops
                                 return;
                             }
 
-                            Log("~y~patching bytecode: pass " + (_patchTries + 1) + "/" + MaxPatchTries + ", " + l + " site(s) left ...");
+                            Log("~y~patching bytecode: pass " + (_patchTries + 1) + "/" + MaxPatchTries + ", " + left + " site(s) left ...");
                             _patchRetryAt = Game.GameTime + PatchRetryDelayMs;
                             _boot = Boot.PatchRetry;
                             return;
@@ -2747,7 +2747,7 @@ namespace OnlineWorkshops
             switch (p)
             {
                 case 0x02:
-                case 0x04:
+                case PAGE_READWRITE:
                 case 0x08:
                 case 0x20:
                 case 0x40:
@@ -3060,7 +3060,7 @@ namespace OnlineWorkshops
                 return 0;
             }
 
-            return r.Protect == 0x04 ? 2 : 1;
+            return r.Protect == PAGE_READWRITE ? 2 : 1;
         }
 
         static ScanCursor NewCursor(List<MemRegion> regions)
